@@ -22,8 +22,16 @@ namespace qrvCAT
 			// Transport
 			builder.Services.AddSingleton<qrvCAT.Radio.ICatTransport, qrvCAT.Radio.SerialCatTransport>();
 		// Audio — radio RX and local microphone capture
+#if WINDOWS
 		builder.Services.AddSingleton<qrvCAT.Audio.IAudioOutput, qrvCAT.Audio.WindowsCatAudioOutput>();
 		builder.Services.AddSingleton<qrvCAT.Audio.IAudioInput, qrvCAT.Audio.WindowsCatAudioInput>();
+#elif ANDROID
+		builder.Services.AddSingleton<qrvCAT.Audio.IAudioOutput, qrvCAT.Audio.AndroidCatAudioOutput>();
+		builder.Services.AddSingleton<qrvCAT.Audio.IAudioInput, qrvCAT.Audio.NullAudioInput>();
+#else
+		builder.Services.AddSingleton<qrvCAT.Audio.IAudioOutput, qrvCAT.Audio.NullAudioOutput>();
+		builder.Services.AddSingleton<qrvCAT.Audio.IAudioInput, qrvCAT.Audio.NullAudioInput>();
+#endif
 		// A factory is used so that the saved audio preferences are read once, when this singleton
 		// is first resolved; without saved values it starts enabled on device index 0.
 		builder.Services.AddSingleton<qrvCAT.Audio.RxAudioPlayback>(sp =>

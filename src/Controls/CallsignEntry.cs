@@ -17,6 +17,7 @@ public sealed class CallsignEntry : Entry
 
     void SizeForCallsign()
     {
+#if WINDOWS
         // Without a WinUI TextBox there is no font to measure, so the width stays as it is.
         if (Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.TextBox platformView)
         {
@@ -40,5 +41,6 @@ public sealed class CallsignEntry : Entry
             platformView.Padding.Left +
             platformView.Padding.Right +
             8;
+#endif
     }
 }

@@ -48,6 +48,7 @@ public partial class FrequencyHeader : ContentView
       UpdateFrequency(_radio.State.Frequency);
     }
 
+#if WINDOWS
     if (!_platformInputAttached)
     {
       qrvCAT.Platforms.Windows.ShellFrequencyWheelBinder.Attach(
@@ -56,6 +57,7 @@ public partial class FrequencyHeader : ContentView
           direction => _ = StepAsync(direction));
       _platformInputAttached = true;
     }
+#endif
   }
 
   void FrequencyHeader_Unloaded(object? sender, EventArgs e)

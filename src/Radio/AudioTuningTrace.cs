@@ -1,7 +1,7 @@
 /*
  * Records when the last tune happened, in milliseconds on a stopwatch started with the type, so
- * callers can ask how long ago it was. Log discards its text and Snapshot always returns an empty
- * string.
+ * callers can ask how long ago it was. Log keeps the last MaxLines lines, each stamped with that
+ * clock, and Snapshot returns the most recent of them, oldest first.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -40,10 +40,13 @@ public static class AudioTuningTrace
 
     public static void Log(string text)
     {
+        Lines.Enqueue($"{NowMs,8} ms  {text}");
+        while (Lines.Count > MaxLines && Lines.TryDequeue(out _)) { }
     }
 
     public static string Snapshot(int maxLines = 80)
     {
-        return string.Empty;
+        var lines = Lines.ToArray();
+        return string.Join(Environment.NewLine, lines.Skip(Math.Max(0, lines.Length - maxLines)));
     }
 }

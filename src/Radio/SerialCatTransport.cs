@@ -59,6 +59,9 @@ public sealed class SerialCatTransport : ICatTransport, IAsyncDisposable
     public bool IsOpen => _port?.IsOpen == true;
     public string Description => IsOpen ? $"Serial {_port!.PortName} @ {_port.BaudRate}" : "Serial";
 
+    public Task<IReadOnlyList<string>> GetPortsAsync() =>
+        Task.FromResult<IReadOnlyList<string>>(SerialPort.GetPortNames());
+
     /// <summary>
     /// Opens synchronously and returns a finished task; a call while already open does nothing, so
     /// a new port name or baud rate needs CloseAsync first. Both buffers are discarded right after

@@ -262,9 +262,9 @@ public partial class RadioPage : ContentPage
             {
                 if (!_catAudio.IsStreaming)
                 {
-                    // The RadioSpeakerUsbAudio preference chooses Usb mode, otherwise Tc.
+                    // The RadioSpeakerUsbAudio preference chooses RxSpeakerOn, otherwise RxSpeakerOff.
                     var mode = Preferences.Default.Get("RadioSpeakerUsbAudio", false)
-                        ? TruSdxAudioMode.Usb : TruSdxAudioMode.Tc;
+                        ? TruSdxAudioMode.RxSpeakerOn : TruSdxAudioMode.RxSpeakerOff;
                     await _catAudio.StartAsync(mode);
                 }
                 // Playback is refreshed whenever auto-start is on, even if streaming was already
