@@ -103,7 +103,7 @@ sealed class TextWindow(UiThread ui)
                 case "tab": SelectTab(string.Join(' ', parts.Skip(1))); break;
                 case "go": await _shell.GoToAsync(Arg(1)); break;
                 case "back": await _shell.GoToAsync(".."); break;
-                case "tap": Tap(Find(Arg(1))); break;
+                case "tap": TapCommand(line[3..].Trim()); break;
                 case "set": SetText(Find(Arg(1)), parts.Length > 2 ? parts[2] : ""); break;
                 case "pick": Pick(Find(Arg(1)), int.Parse(Arg(2), CultureInfo.InvariantCulture)); break;
                 case "toggle": Toggle(Find(Arg(1))); break;
@@ -137,6 +137,7 @@ sealed class TextWindow(UiThread ui)
         var section = _shell.CurrentItem.CurrentItem;
         Attach(section);
         Attach(section.CurrentItem);
+        if (_shell.Navigation.ModalStack.LastOrDefault() is Page modal) return modal;
         if (section.Stack.Count > 1 && section.Stack[^1] is Page pushed) return pushed;
         return (Page)((IShellContentController)section.CurrentItem).GetOrCreateContent();
     }
@@ -226,7 +227,9 @@ sealed class TextWindow(UiThread ui)
             foreach (var (n, view) in Named(owner))
                 if (name == prefix + n || name == n) return view;
         }
-        return page.FindByName(name) as Element ?? throw new ArgumentException($"no view named '{name}' on {page.GetType().Name}");
+        return page.FindByName(name) as Element
+            ?? Tree(page).FirstOrDefault(b => b is IButtonController && Visible(b) && string.Equals(ActionName(b), name, StringComparison.OrdinalIgnoreCase))
+            ?? throw new ArgumentException($"no view named '{name}' on {page.GetType().Name}");
     }
 
     void Render()
@@ -234,12 +237,14 @@ sealed class TextWindow(UiThread ui)
         var page = CurrentPage();
         var text = new System.Text.StringBuilder();
         text.AppendLine(Tabs());
-        var route = _shell.CurrentItem.CurrentItem.Stack.Count > 1 ? " (pushed; 'back' returns)" : "";
+        var route = _shell.Navigation.ModalStack.Count > 0 ? " (modal)"
+            : _shell.CurrentItem.CurrentItem.Stack.Count > 1 ? " (pushed; 'back' returns)" : "";
         text.AppendLine($"--- {page.GetType().Name} \"{page.Title}\"{route} ---");
         foreach (var control in AppControls(page))
         {
             var labels = Tree(control).OfType<Label>().Where(Visible).Select(l => l.Text);
-            text.AppendLine($"  {control.GetType().Name,-28} {string.Concat(labels)}");
+            var joined = labels.All(l => l is null || l.Length <= 1) ? string.Concat(labels) : string.Join("  ", labels);
+            text.AppendLine($"  {control.GetType().Name,-28} {joined}");
         }
         int hidden = 0;
         foreach (var (name, view) in Named(page))
@@ -250,6 +255,9 @@ sealed class TextWindow(UiThread ui)
             text.AppendLine($"  {name,-28} {shown}");
         }
         if (hidden > 0) text.AppendLine($"  ({hidden} hidden views)");
+        var named = Named(page).Select(n => n.View).ToHashSet();
+        var buttons = Tree(page).Where(b => b is IButtonController && !named.Contains(b) && Visible(b)).Select(b => Describe(b));
+        if (buttons.Any()) text.AppendLine($"  other buttons (tap by text): {string.Join(" ", buttons)}");
         Console.Write(text.ToString());
         Console.WriteLine("> ");
     }
@@ -267,6 +275,7 @@ sealed class TextWindow(UiThread ui)
         return view switch
         {
             Button b => $"[{b.Text}]{off}" + (b.FontAttributes.HasFlag(FontAttributes.Bold) ? " (highlighted)" : ""),
+            ImageButton b => $"[{ActionName(b)}]{off}",
             Label l => Quote(l.Text ?? l.FormattedText?.ToString()),
             InputView i => Quote(i.Text) + (string.IsNullOrEmpty(i.Text) && i.Placeholder is { } p ? $" ({p})" : "") + off,
             Picker p => Items(p.Items.Cast<object>().Select(o => o.ToString() ?? ""), p.SelectedIndex, p.Title) + off,
@@ -297,27 +306,31 @@ sealed class TextWindow(UiThread ui)
     /// <summary>Each item through the list's own template: the texts its labels show.</summary>
     static string List(Element view)
     {
-        var source = view switch { ItemsView i => i.ItemsSource, ListView l => l.ItemsSource, _ => null };
-        var template = view switch { ItemsView i => i.ItemTemplate, ListView l => l.ItemTemplate, _ => null };
-        var selected = view switch { SelectableItemsView s => s.SelectedItem, ListView l => l.SelectedItem, _ => null };
-        var items = source?.Cast<object>().ToList() ?? [];
+        var items = ItemViews(view).ToList();
         if (items.Count == 0) return "(empty list)";
-        var lines = items.Take(20).Select((item, i) =>
+        var selected = view switch { SelectableItemsView s => s.SelectedItem, ListView l => l.SelectedItem, _ => null };
+        var lines = items.Take(20).Select((element, i) =>
         {
-            var text = item.ToString();
-            if (template is not null && item is not string)
-            {
-                var content = (template is DataTemplateSelector ts ? ts.SelectTemplate(item, view) : template).CreateContent();
-                if (content is ViewCell cell) content = cell.View;
-                if (content is Element element)
-                {
-                    element.BindingContext = item;
-                    text = string.Join(" · ", Tree(element).OfType<Label>().Select(l => l.Text).Where(t => !string.IsNullOrWhiteSpace(t)));
-                }
-            }
-            return $"\n      {(Equals(item, selected) ? "*" : " ")}{i}: {text}";
+            var texts = Tree(element).OfType<Label>().Where(Visible).Select(l => l.Text).Where(t => !string.IsNullOrWhiteSpace(t));
+            var actions = Tree(element).Where(e => e is IButtonController).Select(b => $"[{ActionName(b)}]");
+            return $"\n      {(Equals(element.BindingContext, selected) ? "*" : " ")}{i}: {string.Join(" · ", texts)} {string.Join(" ", actions)}";
         });
         return $"{items.Count} item(s){string.Concat(lines)}";
+    }
+
+    /// <summary>The list's items, each built from its item template and bound to its item.</summary>
+    static IEnumerable<Element> ItemViews(Element view)
+    {
+        var source = view switch { ItemsView i => i.ItemsSource, ListView l => l.ItemsSource, _ => null };
+        var template = view switch { ItemsView i => i.ItemTemplate, ListView l => l.ItemTemplate, _ => null };
+        foreach (var item in source?.Cast<object>() ?? [])
+        {
+            object? content = template is null ? null : (template is DataTemplateSelector ts ? ts.SelectTemplate(item, view) : template).CreateContent();
+            if (content is ViewCell cell) content = cell.View;
+            var element = content as Element ?? new Label { Text = item.ToString() };
+            element.BindingContext = item;
+            yield return element;
+        }
     }
 
     // ---- commands on views ----------------------------------------------------------------------
@@ -326,14 +339,45 @@ sealed class TextWindow(UiThread ui)
     {
         switch (view)
         {
-            case Button b when b.IsEnabled: b.SendClicked(); return;
-            case Button: throw new InvalidOperationException("that button is disabled");
+            case IButtonController b when view is VisualElement { IsEnabled: true }: b.SendClicked(); return;
+            case IButtonController: throw new InvalidOperationException("that button is disabled");
             case Entry e: e.SendCompleted(); return;
         }
         var tap = (view as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault()
             ?? throw new InvalidOperationException($"{view.GetType().Name} cannot be tapped");
         Invoke(tap, "SendTapped", view, null);
     }
+
+    /// <summary>tap NAME (a name or a button's text), or tap LIST INDEX ACTION.</summary>
+    void TapCommand(string rest)
+    {
+        Element view;
+        try { view = Find(rest); }
+        catch (ArgumentException) when (rest.Split(' ', 2) is [var list, var action] && Find(list) is ItemsView or ListView)
+        {
+            TapItem(Find(list), action);
+            return;
+        }
+        Tap(view);
+    }
+
+    /// <summary>tap LIST INDEX ACTION: a button in one item of a list, as its template shows it.</summary>
+    static void TapItem(Element list, string indexAndAction)
+    {
+        var parts = indexAndAction.Split(' ', 2);
+        var item = ItemViews(list).ElementAtOrDefault(int.Parse(parts[0], CultureInfo.InvariantCulture))
+            ?? throw new ArgumentException("no item with that index");
+        var action = parts.Length > 1 ? parts[1] : "";
+        var button = Tree(item).OfType<IButtonController>().FirstOrDefault(b => ActionName((Element)b).Contains(action, StringComparison.OrdinalIgnoreCase))
+            ?? throw new ArgumentException($"no '{action}' in that item");
+        button.SendClicked();
+    }
+
+    static string ActionName(Element button) => button switch
+    {
+        Button b => b.Text ?? "",
+        _ => SemanticProperties.GetDescription(button) ?? (button as ImageButton)?.Source?.ToString() ?? "",
+    };
 
     static void SetText(Element view, string text)
     {

@@ -14,18 +14,24 @@ noise. After 'UA1;TX0;' the bytes that follow are transmit audio, counted until 
 
 Usage: python3 stubs/radio/radio.py   (prints the pty path to give qrvCAT as its CAT port)
 """
+import fcntl
 import math
 import os
 import pty
 import random
 import select
 import signal
+import struct
 import sys
+import termios
 import time
 import tty
 
 RATE = 7825
 BURST_SECONDS = 0.02
+# Audio waits while this many bytes still wait for the app to read them, so replies are never
+# queued behind a long backlog; samples due meanwhile are lost, as on an overrun serial link.
+MAX_UNREAD = 256
 
 
 class Radio:
@@ -99,11 +105,14 @@ class Radio:
             return b""
         return b""
 
-    def audio_burst(self):
+    def audio_burst(self, unread):
         """The samples due since the last burst, framed as US...; (no ';' byte inside)."""
         if self.audio == 0 or self.transmitting:
             return b""
         now = time.monotonic()
+        if unread > MAX_UNREAD:
+            self.sent_until = max(self.sent_until, now - BURST_SECONDS)
+            return b""
         count = int((now - self.sent_until) * RATE)
         if count <= 0:
             return b""
@@ -147,7 +156,8 @@ def main():
             except OSError:
                 data = b""  # nobody has the port open
             out += radio.feed(data)
-        out += radio.audio_burst()
+        unread = struct.unpack("i", fcntl.ioctl(slave, termios.FIONREAD, b"\0\0\0\0"))[0]
+        out += radio.audio_burst(unread)
         if out:
             try:
                 os.write(master, out)
