@@ -6,7 +6,7 @@
  * one shared cancellation token. Samples from either transmit input go into a lock-guarded byte
  * queue, and StartTxPacer runs TxPacerLoop on a fresh token. OnAppearing and OnDisappearing share
  * a revision counter, so device loading gives up if the page has gone or come back in the
- * meantime.
+ * meantime. InitializeComponent builds the whole page in code and wires the handlers.
  */
 using System.Threading.Channels;
 using Microsoft.Maui.ApplicationModel;

@@ -285,8 +285,7 @@ sealed class TextWindow(UiThread ui)
             Slider s => $"{s.Value:0.###} ({s.Minimum:0.###}..{s.Maximum:0.###}){off}",
             DatePicker d => $"{d.Date:yyyy-MM-dd}{off}",
             TimePicker t => $"{t.Time}{off}",
-            Stepper s => $"{s.Value:0.###}{off}",
-            ItemsView or ListView => List(view),
+            ItemsView => List(view),
             GraphicsView g => $"<{g.Drawable?.GetType().Name ?? "graphics"}>",
             View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() => "(tap)",
             _ => null,
@@ -308,7 +307,7 @@ sealed class TextWindow(UiThread ui)
     {
         var items = ItemViews(view).ToList();
         if (items.Count == 0) return "(empty list)";
-        var selected = view switch { SelectableItemsView s => s.SelectedItem, ListView l => l.SelectedItem, _ => null };
+        var selected = (view as SelectableItemsView)?.SelectedItem;
         var lines = items.Take(20).Select((element, i) =>
         {
             var texts = Tree(element).OfType<Label>().Where(Visible).Select(l => l.Text).Where(t => !string.IsNullOrWhiteSpace(t));
@@ -321,13 +320,10 @@ sealed class TextWindow(UiThread ui)
     /// <summary>The list's items, each built from its item template and bound to its item.</summary>
     static IEnumerable<Element> ItemViews(Element view)
     {
-        var source = view switch { ItemsView i => i.ItemsSource, ListView l => l.ItemsSource, _ => null };
-        var template = view switch { ItemsView i => i.ItemTemplate, ListView l => l.ItemTemplate, _ => null };
-        foreach (var item in source?.Cast<object>() ?? [])
+        var list = (ItemsView)view;
+        foreach (var item in list.ItemsSource?.Cast<object>() ?? [])
         {
-            object? content = template is null ? null : (template is DataTemplateSelector ts ? ts.SelectTemplate(item, view) : template).CreateContent();
-            if (content is ViewCell cell) content = cell.View;
-            var element = content as Element ?? new Label { Text = item.ToString() };
+            var element = list.ItemTemplate?.CreateContent() as Element ?? new Label { Text = item.ToString() };
             element.BindingContext = item;
             yield return element;
         }
@@ -353,7 +349,7 @@ sealed class TextWindow(UiThread ui)
     {
         Element view;
         try { view = Find(rest); }
-        catch (ArgumentException) when (rest.Split(' ', 2) is [var list, var action] && Find(list) is ItemsView or ListView)
+        catch (ArgumentException) when (rest.Split(' ', 2) is [var list, var action] && Find(list) is ItemsView)
         {
             TapItem(Find(list), action);
             return;
@@ -391,7 +387,6 @@ sealed class TextWindow(UiThread ui)
         {
             case Picker p when index >= -1 && index < p.Items.Count: p.SelectedIndex = index; return;
             case SelectableItemsView s: s.SelectedItem = s.ItemsSource?.Cast<object>().ElementAtOrDefault(index); return;
-            case ListView l: l.SelectedItem = l.ItemsSource?.Cast<object>().ElementAtOrDefault(index); return;
             case Picker: throw new ArgumentException("no item with that index");
             default: throw new InvalidOperationException($"{view.GetType().Name} has nothing to pick");
         }

@@ -14,6 +14,14 @@ public class JobTests
         app.WaitFor("● CONNECTED");
     }
 
+    static void StartAudioStream(AppSession app)
+    {
+        ConnectRadio(app);
+        app.Type("tab Audio");
+        app.Type("tap AudioStreamToggleButton");
+        app.Type("tap StreamButton");
+    }
+
     static long ShownFrequency(string screen) =>
         long.Parse(Regex.Match(screen, @"FrequencyHeader\s+([\d.]+)").Groups[1].Value.Replace(".", ""), CultureInfo.InvariantCulture);
 
@@ -54,10 +62,7 @@ public class JobTests
     public void AudioTab_StreamShowsTheRadiosTone_WhichMovesWithTheFrequency()
     {
         using var app = new AppSession();
-        ConnectRadio(app);
-        app.Type("tab Audio");
-        app.Type("tap AudioStreamToggleButton");
-        app.Type("tap StreamButton");
+        StartAudioStream(app);
         app.WaitFor("LIVE · UA2");
         WaitForPeakNear(app, 300 + 14_074_000 % 3300);
 
@@ -73,10 +78,7 @@ public class JobTests
     public void AudioTab_SpeakerPreferenceChoosesTheReceiveAudioMode()
     {
         using var app = new AppSession(true, "RadioSpeakerUsbAudio=True");
-        ConnectRadio(app);
-        app.Type("tab Audio");
-        app.Type("tap AudioStreamToggleButton");
-        app.Type("tap StreamButton");
+        StartAudioStream(app);
         app.WaitFor("LIVE · UA1");
         Assert.Contains("receive audio on (UA1)", app.RadioLog);
     }
@@ -162,10 +164,7 @@ public class JobTests
     public void Diagnostics_ShowTheStreamAndTheTuneTrace_AndCopyThem()
     {
         using var app = new AppSession();
-        ConnectRadio(app);
-        app.Type("tab Audio");
-        app.Type("tap AudioStreamToggleButton");
-        app.Type("tap StreamButton");
+        StartAudioStream(app);
         app.Type("tab Radio");
         app.Type("tap Band3Button");
         app.Type("tab Diagnostics");
