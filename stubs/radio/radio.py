@@ -10,7 +10,8 @@ receive-audio switch) and answers the CAT commands qrvCAT sends, in the form its
   UA0; UA1; UA2; receive audio off / on (speaker on) / on (speaker off)
 An unknown command gets no reply. While receive audio is on it sends unsigned 8-bit mono samples
 at 7825 per second in 'US' ... ';' bursts: a tone whose pitch follows the VFO frequency, plus
-noise. After 'UA1;TX0;' the bytes that follow are transmit audio, counted until a ';'.
+noise. After 'UA1;TX0;' the bytes that follow are transmit audio, counted until a ';'; a 'TX0;'
+after another command is plain PTT.
 
 Usage: python3 stubs/radio/radio.py   (prints the pty path to give qrvCAT as its CAT port)
 """
@@ -43,6 +44,7 @@ class Radio:
         self.tx_audio = False
         self.tx_bytes = 0
         self.command = bytearray()
+        self.last_command = ""
         self.phase = 0.0
         self.sent_until = time.monotonic()
 
@@ -64,7 +66,9 @@ class Radio:
                     self.tx_bytes += 1
                 continue
             if value == ord(";"):
-                replies += self.handle(self.command.decode("ascii", "replace").strip())
+                command = self.command.decode("ascii", "replace").strip()
+                replies += self.handle(command)
+                self.last_command = command
                 self.command.clear()
             elif 32 <= value <= 126:
                 self.command.append(value)
@@ -88,7 +92,7 @@ class Radio:
             return b""
         if cmd == "TX0" or cmd == "TX":
             self.transmitting = True
-            if self.audio == 1:
+            if self.last_command == "UA1":  # UA1;TX0; starts transmit audio; TX0; alone is PTT
                 self.tx_audio = True
                 self.tx_bytes = 0
             self.log("transmit on" + (" (TX audio)" if self.tx_audio else ""))
