@@ -139,13 +139,10 @@ public class JobTests
     [Fact]
     public void Settings_BaudChoiceIsSavedForTheNextStart()
     {
-        using (var app = new AppSession(withRadio: false))
-        {
-            app.Type("tab Settings");
-            app.Type("pick BaudPicker 0");
-            File.Copy(Path.Combine(app.DataFolder, "preferences.json"), Path.Combine(Path.GetTempPath(), $"qrvcat-prefs-{Environment.ProcessId}.json"), true);
-        }
-        var saved = File.ReadAllText(Path.Combine(Path.GetTempPath(), $"qrvcat-prefs-{Environment.ProcessId}.json"));
+        using var app = new AppSession(withRadio: false);
+        app.Type("tab Settings");
+        app.Type("pick BaudPicker 0");
+        var saved = File.ReadAllText(Path.Combine(app.DataFolder, "preferences.json"));
         Assert.Contains("\"CatBaud\": \"38400\"", saved);
     }
 
