@@ -450,8 +450,30 @@ sealed class TextWindow(UiThread ui)
         }
     }
 
-    sealed class PlainViewHandler() : ViewHandler<IView, object>(new PropertyMapper<IView>())
+    sealed class PlainViewHandler() : ViewHandler<IView, object>(new PropertyMapper<IView>(), Commands)
     {
+        static IView? _focused;
+
+        // As the platform does: a scroll view takes the requested position and reports the scroll
+        // finished, which ends the app's ScrollToAsync; a focus request moves the focus and says so.
+        static readonly CommandMapper<IView, PlainViewHandler> Commands = new()
+        {
+            [nameof(IView.Focus)] = (_, view, request) =>
+            {
+                if (_focused is not null && _focused != view) _focused.IsFocused = false;
+                (_focused = view).IsFocused = true;
+                (request as FocusRequest)?.TrySetResult(true);
+            },
+            [nameof(IScrollView.RequestScrollTo)] = (_, view, request) =>
+            {
+                if (view is not IScrollView scroll || request is not ScrollToRequest to) return;
+                scroll.HorizontalOffset = to.HorizontalOffset;
+                scroll.VerticalOffset = to.VerticalOffset;
+                scroll.ScrollFinished();
+            },
+        };
+
+
         protected override object CreatePlatformView() => new();
     }
 

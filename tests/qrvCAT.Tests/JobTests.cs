@@ -108,7 +108,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Logbook_SavedQsoIsListed_AndDeletedAfterConfirming()
+    public void Logbook_SavedQsoIsListed_EditedFromTheList_AndDeletedAfterConfirming()
     {
         using var app = new AppSession(withRadio: false);
         SaveQso(app, "dl1abc");
@@ -116,6 +116,12 @@ public class JobTests
         var list = app.Type("tap Open the full-screen QSO list");
         Assert.Contains("QsoListPage", list);
         Assert.Contains("0: DL1ABC · 7100 kHz · LSB", list);
+
+        Assert.Contains("\"Edit QSO: DL1ABC\"", app.Type("tap QsoList 0 Edit"));
+        app.Type("set QthEntry Hamburg");
+        Assert.Contains("ALERT Logbook: Changes stored.", app.Type("tap SaveButton"));
+        Assert.Contains("\"New QSO\"", app.Type("OK"));
+        Assert.Matches(@"0: DL1ABC · .* · Hamburg \[Edit QSO\]", app.Type("tap Open the full-screen QSO list"));
 
         Assert.Contains("ALERT Delete QSO: Delete the QSO with DL1ABC?", app.Type("tap QsoList 0 Delete"));
         Assert.Contains("No QSOs saved yet.", app.Type("yes"));
