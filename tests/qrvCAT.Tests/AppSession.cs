@@ -20,6 +20,8 @@ sealed class AppSession : IDisposable
         var args = new List<string> { typeof(MauiProgram).Assembly.Location, "--data", DataFolder };
         foreach (var preference in preferences) args.AddRange(["--pref", preference]);
         var app = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        app.Environment["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Shell32.Value);
+        app.Environment["XDG_DOWNLOAD_DIR"] = Path.Combine(DataFolder, "Downloads");
         if (withRadio)
         {
             _radio = Start(new ProcessStartInfo("python3", ["-u", Path.Combine(Repo, "stubs/radio/radio.py")]) { RedirectStandardOutput = true, RedirectStandardError = true });
@@ -81,13 +83,18 @@ sealed class AppSession : IDisposable
 
     static Process Start(ProcessStartInfo info) => Process.Start(info) ?? throw new InvalidOperationException("cannot start " + info.FileName);
 
-    static readonly Lazy<string> ModemLines = new(() =>
+    static readonly Lazy<string> ModemLines = new(() => BuildStandIn("stubs/radio/modemlines.c", "modemlines.so"));
+    static readonly Lazy<string> Shell32 = new(() => BuildStandIn("stubs/shell/shell32.c", "shell32.dll.so"));
+
+    /// <summary>Builds a native stand-in as stubs/start.sh does, into a folder of this test run.</summary>
+    static string BuildStandIn(string source, string name)
     {
-        var output = Path.Combine(Path.GetTempPath(), $"qrvcat-modemlines-{Environment.ProcessId}.so");
-        using var gcc = Start(new ProcessStartInfo("gcc", ["-shared", "-fPIC", "-o", output, Path.Combine(Repo, "stubs/radio/modemlines.c"), "-ldl"]));
+        var output = Path.Combine(Path.GetTempPath(), $"qrvcat-stand-ins-{Environment.ProcessId}", name);
+        Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+        using var gcc = Start(new ProcessStartInfo("gcc", ["-shared", "-fPIC", "-o", output, Path.Combine(Repo, source), "-ldl"]));
         gcc.WaitForExit();
-        return gcc.ExitCode == 0 ? output : throw new InvalidOperationException("gcc could not build modemlines.so");
-    });
+        return gcc.ExitCode == 0 ? output : throw new InvalidOperationException("gcc could not build " + name);
+    }
 
     static string FindRepo()
     {

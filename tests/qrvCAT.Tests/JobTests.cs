@@ -143,6 +143,26 @@ public class JobTests
     }
 
     [Fact]
+    public void Settings_NewAdifBacksUpTheLogbookToDownloads_AndEmptiesIt()
+    {
+        using var app = new AppSession(withRadio: false);
+        SaveQso(app, "DL1ABC");
+        SaveQso(app, "DL2ABC");
+        app.Type("tab Settings");
+        Assert.Contains("ALERT Create a new ADIF logbook?: The 2 saved QSOs", app.Type("tap NewAdifButton"));
+        Assert.Contains("Saved QSOs: 2", app.Type("Cancel"));
+
+        app.Type("tap NewAdifButton");
+        var status = Regex.Match(app.Type("Back up and create"), @"New logbook created\. 2 QSOs backed up as (\S+\.adi) in Downloads");
+        Assert.True(status.Success, app.Screen);
+        Assert.Contains("Saved QSOs: 0", app.Screen);
+        var adif = File.ReadAllText(Path.Combine(app.DataFolder, "Downloads", status.Groups[1].Value));
+        Assert.Contains("<CALL:6>DL1ABC", adif);
+        Assert.Contains("<CALL:6>DL2ABC", adif);
+        Assert.Contains("Saved QSOs (0)", app.Type("tab Logbook"));
+    }
+
+    [Fact]
     public void Settings_BaudChoiceIsSavedForTheNextStart()
     {
         using var app = new AppSession(withRadio: false);
