@@ -6,10 +6,9 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 data="${1:-./qrvcat-data}"
-mkdir -p stubs/radio/obj
+mkdir -p stubs/radio/obj stubs/shell/obj
 gcc -shared -fPIC -o stubs/radio/obj/modemlines.so stubs/radio/modemlines.c -ldl
-mkdir -p stubs/shell/obj
-gcc -shared -fPIC -Wall -o stubs/shell/obj/shell32.dll.so stubs/shell/shell32.c
+gcc -shared -fPIC -o stubs/shell/obj/shell32.dll.so stubs/shell/shell32.c
 dotnet build src -v q -nologo >/dev/null
 python3 -u stubs/radio/radio.py > stubs/radio/obj/radio.log 2>&1 &
 radio=$!

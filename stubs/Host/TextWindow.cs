@@ -473,7 +473,6 @@ sealed class TextWindow(UiThread ui)
             },
         };
 
-
         protected override object CreatePlatformView() => new();
     }
 
