@@ -172,7 +172,10 @@ public sealed class TruSdxRadio : IRadio
         // The revision is read before the 800 ms query, so a SetFrequencyAsync landing during the
         // wait voids the State update; the parsed value is still returned to the caller.
         long revision = Interlocked.Read(ref _frequencyRevision);
-        long f = ParseFrequency(await _transport.QueryAsync("FA;", 800));
+        long f;
+        await _radioLock.WaitAsync();
+        try { f = ParseFrequency(await _transport.QueryAsync("FA;", 800)); }
+        finally { _radioLock.Release(); }
         bool changed = false;
         lock (_stateSync)
         {
@@ -254,7 +257,10 @@ public sealed class TruSdxRadio : IRadio
         // Uses the same revision test as GetFrequencyAsync, with the count of in-flight mode
         // writes in place of the frequency queue.
         long revision = Interlocked.Read(ref _modeRevision);
-        var m = ParseMode(await _transport.QueryAsync("MD;", 800));
+        RadioMode m;
+        await _radioLock.WaitAsync();
+        try { m = ParseMode(await _transport.QueryAsync("MD;", 800)); }
+        finally { _radioLock.Release(); }
         bool changed = false;
         lock (_stateSync)
         {
