@@ -68,7 +68,7 @@ public sealed class FrequencyControl : ContentView
                 _root.Spacing = value ? 0 : 2;
                 _root.Padding = new Thickness(0);
                 // Compact mode replaces the stack's children with one row: the display in a star
-                // column, then two fixed 34-wide step buttons.
+                // column, then two fixed 34-wide step buttons; leaving it restores them.
                 if (value)
                 {
                     var compactGrid = new Grid
@@ -110,6 +110,13 @@ public sealed class FrequencyControl : ContentView
                     compactGrid.Children.Add(up);
                     _root.Children.Clear();
                     _root.Children.Add(compactGrid);
+                }
+                else if (_display.Parent != _root)
+                {
+                    (_display.Parent as Grid)?.Children.Remove(_display);
+                    _root.Children.Clear();
+                    foreach (var view in new View[] { _display, _unitLabel!, _stepButtons!, _hintLabel! })
+                        _root.Children.Add(view);
                 }
             }
         }
