@@ -54,7 +54,7 @@ public sealed class WindowsWasapiTxInput : IAudioInput
         lock (_lock)
         {
             _filterCutoffHz = cutoffHz;
-            _firCoeffs = CreateLowPass(FirTaps, cutoffHz, 48000);
+            _firCoeffs = CreateLowPass(FirTaps, cutoffHz, NativeSampleRate > 0 ? NativeSampleRate : 48000);
         }
     }
     private MMDevice? _device;
@@ -176,6 +176,8 @@ public sealed class WindowsWasapiTxInput : IAudioInput
         NativeChannels = _capture.WaveFormat.Channels;
         NativeBits = _capture.WaveFormat.BitsPerSample;
         NativeEncoding = _capture.WaveFormat.Encoding.ToString();
+        // The low-pass is designed at the device's own rate, so its cutoff stays under the TX Nyquist.
+        SetFilterCutoff(_filterCutoffHz);
         // State is reset before the handler is attached, so the first callback starts with an
         // empty filter history and no bridge sample.
         ResetProcessingState();
@@ -372,6 +374,7 @@ public sealed class WindowsWasapiTxInput : IAudioInput
             _capture.Dispose();
             _capture = null;
         }
+        _device?.Dispose();
         _device = null;
         lock (_lock)
         {
