@@ -124,9 +124,16 @@ public partial class TxAudioPage : ContentPage
 
     private async void RefreshInputs_Clicked(object? sender, EventArgs e)
     {
-        var inputs = await _wasapiTxInput.GetDevicesAsync();
-        InputPicker.ItemsSource = inputs.ToList();
-        if (inputs.Count > 0) InputPicker.SelectedIndex = 0;
+        try
+        {
+            var inputs = await _wasapiTxInput.GetDevicesAsync();
+            InputPicker.ItemsSource = inputs.ToList();
+            if (inputs.Count > 0) InputPicker.SelectedIndex = 0;
+        }
+        catch (Exception ex)
+        {
+            TxAudioStatusLabel.Text = $"Audio devices unavailable: {ex.Message}";
+        }
     }
 
     private async void MicMonitorButton_Clicked(object? sender, EventArgs e)
@@ -248,7 +255,8 @@ public partial class TxAudioPage : ContentPage
         // Only signals the previous loop; it is not awaited here.
         _txPacerCts?.Cancel();
         _txPacerCts = new CancellationTokenSource();
-        _txPacerTask = Task.Run(() => TxPacerLoop(_txPacerCts.Token));
+        var token = _txPacerCts.Token;
+        _txPacerTask = Task.Run(() => TxPacerLoop(token));
     }
 
     /// <summary>
@@ -261,24 +269,29 @@ public partial class TxAudioPage : ContentPage
         _txPacerCts.Cancel();
         try { if (_txPacerTask is not null) await _txPacerTask; }
         catch (OperationCanceledException) { }
-        _txPacerCts.Dispose();
-        _txPacerCts = null;
-        _txPacerTask = null;
-        lock (_txQueueLock) _txQueue.Clear();
+        finally
+        {
+            // A loop that failed on a write still rethrows, but only after this cleanup, so the
+            // caller's retry goes on to stop the transport.
+            _txPacerCts.Dispose();
+            _txPacerCts = null;
+            _txPacerTask = null;
+            lock (_txQueueLock) _txQueue.Clear();
+        }
     }
 
     private async Task TxPacerLoop(CancellationToken ct)
     {
-        // Each deadline is absolute from loop start: chunk n is due at n × chunkSamples / 11520 s,
-        // so sleep jitter does not pile up. With 240 samples, chunk 1 is due at 20.8 ms and chunk
-        // 2 at 41.7 ms. A chunk-size change rescales the whole schedule, because the index is
-        // multiplied by the current size.
+        // Each deadline is absolute from loop start: a chunk is due when the samples of all chunks
+        // so far have had their time at 11520 per second, so sleep jitter does not pile up. With
+        // 240 samples, chunk 1 is due at 20.8 ms and chunk 2 at 41.7 ms. A chunk-size change
+        // applies from the next chunk on.
         var clock = Stopwatch.StartNew();
-        long chunkIndex = 0;
+        long dueSamples = 0;
         while (!ct.IsCancellationRequested && _transport.IsTxAudioStreaming)
         {
             var chunkSamples = Math.Max(1, _txChunkSamples);
-            var dueTicks = (long)((double)((++chunkIndex) * chunkSamples)
+            var dueTicks = (long)((double)(dueSamples += chunkSamples)
                 * Stopwatch.Frequency / 11520.0);
             while (clock.ElapsedTicks < dueTicks)
             {
@@ -338,7 +351,7 @@ public partial class TxAudioPage : ContentPage
                         block[count++] = _txQueue.Dequeue();
                 }
                 // A short read counts as an underrun. An empty queue skips the write, but
-                // chunkIndex has already advanced, so the schedule does not wait for audio. A
+                // dueSamples has already advanced, so the schedule does not wait for audio. A
                 // partial block is trimmed to the bytes read.
                 if (count < block.Length)
                 {
@@ -447,6 +460,7 @@ public partial class TxAudioPage : ContentPage
                 return;
             }
             if (!_radio.IsConnected) throw new InvalidOperationException("Connect CAT first.");
+            if (_micMonitor.IsRunning) await _micMonitor.StopAsync();
             await _rxPlayback.SetSuspendedAsync(this, true);
             ResetTxCounters();
             // Silent mode clears the tone flag. The pacer also checks silence first.

@@ -45,6 +45,9 @@ sealed class AppSession : IDisposable
 
     public string RadioLog { get { lock (_radioLog) return _radioLog.ToString(); } }
 
+    /// <summary>Ends the radio stand-in, as a radio that is switched off or unplugged.</summary>
+    public void SwitchRadioOff() { _radio!.Kill(); _radio.WaitForExit(); }
+
     /// <summary>Types one line and returns what the app printed up to its next page.</summary>
     public string Type(string line)
     {

@@ -89,14 +89,29 @@ public class JobTests
         using var app = new AppSession();
         ConnectRadio(app);
         app.Type("tab Tx Audio");
+        Assert.DoesNotContain("unhandled", app.Type("tap ↻"));   // no input devices here: reported, not thrown
         app.Type("tap TxSilenceButton");
+        var streaming = System.Diagnostics.Stopwatch.StartNew();
         app.WaitFor("TX SILENT 0x80 · 11520 S/s");
+        Thread.Sleep(2000);
+        app.Type("pick TxPacerPicker 3");   // larger chunks keep the rate
+        Thread.Sleep(2000);
+        var seconds = streaming.Elapsed.TotalSeconds;
         app.Type("tap TxSilenceButton");
         app.WaitFor("RX · test stopped");
         var sent = Regex.Match(app.RadioLog, @"TX audio ended after (\d+) bytes");
         Assert.True(sent.Success, app.RadioLog);
-        Assert.True(int.Parse(sent.Groups[1].Value, CultureInfo.InvariantCulture) > 1000);
+        Assert.InRange(int.Parse(sent.Groups[1].Value, CultureInfo.InvariantCulture), 0.75 * 11520 * seconds, int.MaxValue);
         Assert.Contains("radio: transmit off", app.RadioLog);
+
+        // A stream whose writes failed, because the radio went away, still ends on stop.
+        app.Type("tap TxSilenceButton");
+        app.WaitFor("TX SILENT 0x80 · 11520 S/s");
+        app.SwitchRadioOff();
+        Thread.Sleep(2000);
+        Assert.Contains("TX test error", app.Type("tap TxSilenceButton"));
+        Thread.Sleep(1500);
+        Assert.DoesNotContain("TX SILENT", app.Type("show"));
     }
 
     static void SaveQso(AppSession app, string call)
