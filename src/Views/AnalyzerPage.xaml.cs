@@ -470,11 +470,18 @@ public partial class AnalyzerPage : ContentPage
     private async void RefreshInputs_Clicked(object? sender, EventArgs e)
     {
         // Fills InputPicker from _audioInput's device list and selects the first entry when there
-        // is one.
-        var items = await _audioInput.GetDevicesAsync();
-        InputPicker.ItemsSource = items.ToList();
-        if (items.Count > 0) InputPicker.SelectedIndex = 0;
-        TxAudioButton.IsEnabled = _audioInput.IsAvailable;
+        // is one; a failing list is reported like the one at appearance.
+        try
+        {
+            var items = await _audioInput.GetDevicesAsync();
+            InputPicker.ItemsSource = items.ToList();
+            if (items.Count > 0) InputPicker.SelectedIndex = 0;
+            TxAudioButton.IsEnabled = _audioInput.IsAvailable;
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = "Audio devices unavailable: " + ex.Message;
+        }
     }
 
     private void TxGainSlider_ValueChanged(object? sender, ValueChangedEventArgs e)
@@ -528,7 +535,8 @@ public partial class AnalyzerPage : ContentPage
         // is not awaited.
         _txPacerCts?.Cancel();
         _txPacerCts = new CancellationTokenSource();
-        _txPacerTask = Task.Run(() => TxPacerLoop(_txPacerCts.Token));
+        var token = _txPacerCts.Token;
+        _txPacerTask = Task.Run(() => TxPacerLoop(token));
     }
 
     /// <summary>
@@ -549,17 +557,19 @@ public partial class AnalyzerPage : ContentPage
                 await _txPacerTask;
         }
         catch (OperationCanceledException) { }
+        finally
+        {
+            // The token source is disposed only after the loop task has finished, so the loop
+            // never sees a disposed token; a loop that failed on a write rethrows after this.
+            _txPacerCts.Dispose();
+            _txPacerCts = null;
+            _txPacerTask = null;
 
-        // The token source is disposed only after the loop task has finished, so the loop never
-        // sees a disposed token.
-        _txPacerCts.Dispose();
-        _txPacerCts = null;
-        _txPacerTask = null;
-
-        // The queue is cleared only after the pacer has stopped dequeuing, so leftover bytes from
-        // this transmission cannot leak into the next one.
-        lock (_txQueueLock)
-            _txQueue.Clear();
+            // The queue is cleared only after the pacer has stopped dequeuing, so leftover bytes
+            // from this transmission cannot leak into the next one.
+            lock (_txQueueLock)
+                _txQueue.Clear();
+        }
     }
 
     /// <summary>
@@ -573,7 +583,7 @@ public partial class AnalyzerPage : ContentPage
         // Stopwatch ticks are monotonic, so wall-clock adjustments cannot shift the pacing
         // schedule.
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        long chunkIndex = 0;
+        long dueSamples = 0;
 
         // Each chunk paces itself against the cumulative sample count due by its own
         // timestamp, so the long-run rate is 11,520 Hz regardless of how accurately
@@ -585,10 +595,10 @@ public partial class AnalyzerPage : ContentPage
             var chunkSamples = Math.Max(1, _txChunkSamples);
             int filled;
 
-            // Chunk n is due once n × chunkSamples samples' worth of time has passed. With 240
+            // A chunk is due once the samples of all chunks so far have had their time. With 240
             // samples and a 10,000,000 Hz Stopwatch, chunk 1 is due at 208,333 ticks (20.8 ms) and
             // chunk 2 at 41.7 ms, so a chunk is written only after its own duration has elapsed.
-            var dueTicks = (long)((double)((++chunkIndex) * chunkSamples) * System.Diagnostics.Stopwatch.Frequency / 11520.0);
+            var dueTicks = (long)((double)(dueSamples += chunkSamples) * System.Diagnostics.Stopwatch.Frequency / 11520.0);
             while (clock.ElapsedTicks < dueTicks)
             {
                 // Sleeping one millisecond less than the remaining wait, and yielding through the
@@ -670,7 +680,7 @@ public partial class AnalyzerPage : ContentPage
                 {
                     // Not enough queued audio — count the underrun and send only what arrived.
                     Interlocked.Increment(ref _txUnderruns);
-                    // chunkIndex has already advanced, so a skipped slot still uses its time and
+                    // dueSamples has already advanced, so a skipped slot still uses its time and
                     // the next chunk waits for its own due tick rather than bursting.
                     if (filled == 0)
                     {
@@ -733,11 +743,18 @@ public partial class AnalyzerPage : ContentPage
 
     private async void RefreshOutputs_Clicked(object sender, EventArgs e)
     {
-        var devices = await _audioOutput.GetDevicesAsync();
-        OutputPicker.ItemsSource = devices.ToList();
-        // An empty device list leaves the current selection as it was.
-        if (devices.Count > 0)
-            OutputPicker.SelectedIndex = 0;
+        try
+        {
+            var devices = await _audioOutput.GetDevicesAsync();
+            OutputPicker.ItemsSource = devices.ToList();
+            // An empty device list leaves the current selection as it was.
+            if (devices.Count > 0)
+                OutputPicker.SelectedIndex = 0;
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = "Audio devices unavailable: " + ex.Message;
+        }
     }
 
     private async void PlaybackCheckBox_Changed(object? sender, CheckedChangedEventArgs e)
@@ -1277,11 +1294,10 @@ public partial class AnalyzerPage : ContentPage
             2 => 500,
             3 => 1000,
             4 => 2000,
-            5 => TxMaxQueuedSamples,
+            5 => 5000,
             _ => 1000
         };
-        // Index 5 uses the value of TxMaxQueuedSamples as the window, and no selection falls back
-        // to 1,000.
+        // No selection falls back to 1,000.
         TimeView.Invalidate();
     }
 
@@ -1403,6 +1419,7 @@ public partial class AnalyzerPage : ContentPage
                 await _wasapiTxInput.StopAsync();
                 await StopTxPacerAsync();
                 await _transport.StopTxAudioAsync();
+                _txSilentTest = false;
                 _txTestTone = false;
                 _txToggleTone = false;
                 TxAudioButton.Text = "Start TX Audio";
@@ -1481,6 +1498,7 @@ public partial class AnalyzerPage : ContentPage
             if (_transport.IsTxAudioStreaming)
             {
                 await _audioInput.StopAsync();
+                await _wasapiTxInput.StopAsync();
                 await StopTxPacerAsync();
                 await _transport.StopTxAudioAsync();
                 _txSilentTest = false;
@@ -1552,8 +1570,10 @@ public partial class AnalyzerPage : ContentPage
             if (_transport.IsTxAudioStreaming)
             {
                 await _audioInput.StopAsync();
+                await _wasapiTxInput.StopAsync();
                 await StopTxPacerAsync();
                 await _transport.StopTxAudioAsync();
+                _txSilentTest = false;
                 _txTestTone = false;
                 _txToggleTone = false;
                 TxAudioButton.Text = "Start TX Audio";
@@ -1625,8 +1645,10 @@ public partial class AnalyzerPage : ContentPage
             if (_transport.IsTxAudioStreaming)
             {
                 await _audioInput.StopAsync();
+                await _wasapiTxInput.StopAsync();
                 await StopTxPacerAsync();
                 await _transport.StopTxAudioAsync();
+                _txSilentTest = false;
                 _txTestTone = false;
                 _txToggleTone = false;
                 TxAudioButton.Text = "Start TX Audio";
