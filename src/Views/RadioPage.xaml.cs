@@ -235,8 +235,11 @@ public partial class RadioPage : ContentPage
         }
         // Sets the mode before the frequency; the highlight follows only once the radio reports
         // the new state.
-        await _radio.SetModeAsync(targetMode);
-        await _radio.SetFrequencyAsync(targetHz);
+        await RunCatCommandAsync(async () =>
+        {
+            await _radio.SetModeAsync(targetMode);
+            await _radio.SetFrequencyAsync(targetHz);
+        });
     }
 
     async void Connect_Clicked(object? sender, EventArgs e)
@@ -289,12 +292,22 @@ public partial class RadioPage : ContentPage
     {
         // Toggles from the last reported state; the PTT colour changes only when a state event
         // confirms it.
-        await _radio.SetPttAsync(!_radio.State.Ptt);
+        await RunCatCommandAsync(() => _radio.SetPttAsync(!_radio.State.Ptt));
     }
 
-    async void Lsb_Clicked(object? sender, EventArgs e) => await _radio.SetModeAsync(RadioMode.LSB);
-    async void Usb_Clicked(object? sender, EventArgs e) => await _radio.SetModeAsync(RadioMode.USB);
-    async void Cw_Clicked(object? sender, EventArgs e) => await _radio.SetModeAsync(RadioMode.CW);
-    async void Am_Clicked(object? sender, EventArgs e) => await _radio.SetModeAsync(RadioMode.AM);
-    async void Fm_Clicked(object? sender, EventArgs e) => await _radio.SetModeAsync(RadioMode.FM);
+    async void Lsb_Clicked(object? sender, EventArgs e) => await RunCatCommandAsync(() => _radio.SetModeAsync(RadioMode.LSB));
+    async void Usb_Clicked(object? sender, EventArgs e) => await RunCatCommandAsync(() => _radio.SetModeAsync(RadioMode.USB));
+    async void Cw_Clicked(object? sender, EventArgs e) => await RunCatCommandAsync(() => _radio.SetModeAsync(RadioMode.CW));
+    async void Am_Clicked(object? sender, EventArgs e) => await RunCatCommandAsync(() => _radio.SetModeAsync(RadioMode.AM));
+    async void Fm_Clicked(object? sender, EventArgs e) => await RunCatCommandAsync(() => _radio.SetModeAsync(RadioMode.FM));
+
+    /// <summary>
+    /// Runs a command from a button handler and shows its failure, such as a CAT write while TX
+    /// audio streams, as an alert instead of letting it escape the async void handler.
+    /// </summary>
+    async Task RunCatCommandAsync(Func<Task> command)
+    {
+        try { await command(); }
+        catch (Exception ex) { await DisplayAlertAsync("CAT", ex.Message, "OK"); }
+    }
 }

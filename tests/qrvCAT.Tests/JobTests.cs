@@ -56,6 +56,13 @@ public class JobTests
         app.WaitFor("[CW] (highlighted)");
         Assert.Contains($"radio: frequency {ShownFrequency(app.Screen)} Hz", app.RadioLog);
         Assert.Contains("radio: mode 3", app.RadioLog);
+
+        // While TX audio streams the link takes no CAT command: the app says so and goes on.
+        app.Type("tab Tx Audio");
+        app.Type("tap TxSilenceButton");
+        app.Type("tab Radio");
+        Assert.Contains("ALERT CAT: Stop TX audio before sending CAT commands.", app.Type("tap LsbButton"));
+        Assert.Contains("--- RadioPage", app.Type("OK"));
     }
 
     [Fact]
