@@ -96,8 +96,9 @@ public partial class QsoListPage : ContentPage
 
         await RunAsync(async () =>
         {
-            // " ab1cd " becomes "AB1CD" before it is escaped into the URL path.
-            var call = entry.Call.Trim().ToUpperInvariant();
+            // " ab1cd " becomes "AB1CD" before it is escaped into the URL path; a missing callsign
+            // counts as empty.
+            var call = entry.Call?.Trim().ToUpperInvariant() ?? "";
             if (call.Length == 0) throw new InvalidOperationException("No callsign is available for QRZ.com.");
             if (!await Launcher.Default.OpenAsync(new Uri("https://www.qrz.com/db/" + Uri.EscapeDataString(call))))
                 throw new InvalidOperationException("Could not open QRZ.com in the browser.");

@@ -47,7 +47,7 @@ public partial class SettingsPage : ContentPage
         SidetoneFrequencySlider.Value = sidetoneHz;
         SidetoneFrequencyLabel.Text = $"{sidetoneHz} Hz";
 #if ANDROID
-        AndroidUsbDiagnosticsSection.IsVisible = false;
+        AndroidUsbDiagnosticsSection.IsVisible = true;
 #else
         AndroidUsbDiagnosticsSection.IsEnabled = false;
         AndroidUsbDiagnosticsSection.Opacity = 0.42;
@@ -137,7 +137,14 @@ public partial class SettingsPage : ContentPage
 
     private async void RefreshPorts_Clicked(object sender, EventArgs e)
     {
-        await RefreshPortsAsync();
+        try
+        {
+            await RefreshPortsAsync();
+        }
+        catch (Exception ex)
+        {
+            CatInfoLabel.Text = "Device refresh failed: " + ex.Message;
+        }
     }
 
     private async void UsbDiagnostics_Clicked(object sender, EventArgs e)
