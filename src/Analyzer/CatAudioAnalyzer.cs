@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using qrvCAT.Radio;
 
 public sealed class CatAudioAnalyzer
 {
@@ -24,7 +25,7 @@ public sealed class CatAudioAnalyzer
     private const int HopSamples = 320; // 25 Hz update at 7825 Hz
 
     public int FftSize { get; set; } = 1024;
-    public int SampleRate => 7825;
+    public int SampleRate => TruSdxAudioStream.RxSampleRate;
     public float[] SpectrumDb { get; private set; } = Array.Empty<float>();
     public float[] TimeData { get; private set; } = Array.Empty<float>();
     public double PeakFrequencyHz { get; private set; }

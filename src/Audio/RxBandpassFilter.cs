@@ -4,6 +4,8 @@
  * and turns it back into a byte. Both take the same lock, so a band change never lands in the
  * middle of a buffer.
  */
+using qrvCAT.Radio;
+
 namespace qrvCAT.Audio;
 
 /// <summary>
@@ -13,7 +15,7 @@ namespace qrvCAT.Audio;
 /// </summary>
 public sealed class RxBandpassFilter
 {
-    private const double SampleRate = 7825d;
+    private const double SampleRate = TruSdxAudioStream.RxSampleRate;
     /// <summary>
     /// 3911 stays just below the Nyquist frequency of 7825 / 2 = 3912.5 Hz.
     /// </summary>

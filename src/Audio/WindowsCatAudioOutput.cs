@@ -51,7 +51,7 @@ public sealed class WindowsCatAudioOutput : IAudioOutput, IDisposable
             if (deviceIndex < 0 || deviceIndex >= WaveOut.DeviceCount) throw new ArgumentOutOfRangeException(nameof(deviceIndex));
             try
             {
-                var source = new WaveFormat(7825, 16, 1);
+                var source = new WaveFormat(TruSdxAudioStream.RxSampleRate, 16, 1);
                 // ReadFully makes reads from an empty buffer return silence instead of ending the
                 // stream.
                 _buffer = new(source) { BufferDuration = TimeSpan.FromSeconds(4), DiscardOnBufferOverflow = false, ReadFully = true };

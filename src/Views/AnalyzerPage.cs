@@ -63,16 +63,16 @@ public partial class AnalyzerPage : ContentPage
     private readonly Queue<byte> _txQueue = new();
     private int _txChunkSamples = 240;
     private readonly CatAudioAnalyzer _analyzer = new();
-    private readonly SpectrumDrawable _spectrum = new() { SampleRate = 7825 };
+    private readonly SpectrumDrawable _spectrum = new() { SampleRate = TruSdxAudioStream.RxSampleRate };
 
     private readonly AnalyzerDrawable _time = new()
     {
         Mode = AnalyzerDisplayMode.Time,
-        SampleRate = 7825,
+        SampleRate = TruSdxAudioStream.RxSampleRate,
         TimeWindowMs = 1000
     };
 
-    private readonly WaterfallDrawable _waterfall = new() { SampleRate = 7825 };
+    private readonly WaterfallDrawable _waterfall = new() { SampleRate = TruSdxAudioStream.RxSampleRate };
     private readonly RxBandpassFilter _rxBandpass = new();
     private readonly RxNoiseReduction _rxNoiseReduction = new();
     private int _resetNoiseReduction = 1;
@@ -598,7 +598,7 @@ public partial class AnalyzerPage : ContentPage
             // A chunk is due once the samples of all chunks so far have had their time. With 240
             // samples and a 10,000,000 Hz Stopwatch, chunk 1 is due at 208,333 ticks (20.8 ms) and
             // chunk 2 at 41.7 ms, so a chunk is written only after its own duration has elapsed.
-            var dueTicks = (long)((double)(dueSamples += chunkSamples) * System.Diagnostics.Stopwatch.Frequency / 11520.0);
+            var dueTicks = (long)((double)(dueSamples += chunkSamples) * System.Diagnostics.Stopwatch.Frequency / WindowsWasapiTxInput.TxSampleRate);
             while (clock.ElapsedTicks < dueTicks)
             {
                 // Sleeping one millisecond less than the remaining wait, and yielding through the
@@ -645,7 +645,7 @@ public partial class AnalyzerPage : ContentPage
                     // Phase advances per sample; at 700 Hz that is about 0.382 rad. Phase carries
                     // over between samples, chunks and tone switches, so the waveform has no
                     // jumps.
-                    var step = 2 * Math.PI * frequency / 11520.0;
+                    var step = 2 * Math.PI * frequency / WindowsWasapiTxInput.TxSampleRate;
                     // Amplitude 32 around 128 keeps samples within 96–160, so the clamp never
                     // engages for this tone.
                     block[i] = (byte)Math.Clamp(
@@ -855,7 +855,7 @@ public partial class AnalyzerPage : ContentPage
                 var useUsbAudio = Preferences.Default.Get("RadioSpeakerUsbAudio", false);
                 var mode = useUsbAudio ? TruSdxAudioMode.RxSpeakerOn : TruSdxAudioMode.RxSpeakerOff;
                 await _catAudio.StartAsync(mode);
-                StatusLabel.Text = $"LIVE · UA{(int)_catAudio.Mode} · U8 · {7825} Hz · FFT {_analyzer.FftSize}";
+                StatusLabel.Text = $"LIVE · UA{(int)_catAudio.Mode} · U8 · {TruSdxAudioStream.RxSampleRate} Hz · FFT {_analyzer.FftSize}";
             }
         }
         catch (Exception ex)
@@ -952,9 +952,9 @@ public partial class AnalyzerPage : ContentPage
         // 500 gives 3650–3911 Hz.
         var halfLow = bandwidth / 2;
         var low = Math.Max(1, center - halfLow);
-        var high = Math.Min(3911, center + (bandwidth - halfLow));
+        var high = Math.Min(RxBandpassFilter.MaxFrequencyHz, center + (bandwidth - halfLow));
         if (high <= low)
-            high = Math.Min(3911, low + 1);
+            high = Math.Min(RxBandpassFilter.MaxFrequencyHz, low + 1);
 
         _rxBandpass.Configure(low, high);
         _spectrum.BandpassLowHz = low;
@@ -1056,7 +1056,7 @@ public partial class AnalyzerPage : ContentPage
 
     private async Task AudioConsumerLoopAsync(CancellationToken ct)
     {
-        using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(20));
+        using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(AudioConsumerIntervalMs));
         try
         {
             while (await timer.WaitForNextTickAsync(ct))
@@ -1068,7 +1068,7 @@ public partial class AnalyzerPage : ContentPage
 
                     // TruSdx UA audio is a fixed 7,825-byte/s datagram stream.
                     // Take at most ~80 ms per 20 ms tick, so a backlog drains gradually.
-                    var samplesPerInterval = (int)Math.Ceiling(7825 * 80 / 1000.0);
+                    var samplesPerInterval = (int)Math.Ceiling(TruSdxAudioStream.RxSampleRate * 80 / 1000.0);
                     var data = _catAudio.ReadAvailable(samplesPerInterval);
                     if (data.Length > 0)
                     {
@@ -1159,7 +1159,7 @@ public partial class AnalyzerPage : ContentPage
                 queued = _txQueue.Count;
             // Queue length in bytes converts to time at 11,520 S/s; 5,760 queued bytes show as 500
             // ms.
-            var queueMs = queued * 1000.0 / 11520.0;
+            var queueMs = queued * 1000.0 / WindowsWasapiTxInput.TxSampleRate;
             var peak = Interlocked.CompareExchange(ref _txPeak, 0, 0);
             // The peak is measured against 127, the full swing around 128. A peak of 0 is shown as
             // −99 dBFS instead of taking the log of zero.
@@ -1182,7 +1182,7 @@ public partial class AnalyzerPage : ContentPage
                          $"TXPeak {_wasapiTxInput.TxPeakDbfs:0.0} dBFS · Clip {_wasapiTxInput.ClipCount} · " +
                          $"Input {_wasapiTxInput.NativeSampleRate} Hz/{_wasapiTxInput.NativeChannels}ch/" +
                          $"{_wasapiTxInput.NativeBits}bit {_wasapiTxInput.NativeEncoding} → " +
-                         $"{11520} Hz · LP {_wasapiTxInput.FilterCutoffHz / 1000.0:0.0} kHz";
+                         $"{WindowsWasapiTxInput.TxSampleRate} Hz · LP {_wasapiTxInput.FilterCutoffHz / 1000.0:0.0} kHz";
             }
             var pacer = "";
             if (!_txTestTone && !_txSilentTest && _wasapiTxInput.IsCapturing)
@@ -1194,7 +1194,7 @@ public partial class AnalyzerPage : ContentPage
                         $"CAT {Interlocked.Read(ref _txSamplesSent):N0}";
             }
             TxAudioStatusLabel.Text =
-                $"{mode} · {11520} S/s · " +
+                $"{mode} · {WindowsWasapiTxInput.TxSampleRate} S/s · " +
                 $"Queue {queueMs:0} ms · Underrun {_txUnderruns} · Drop {_txDropped} · " +
                 $"Peak {peakDbfs:0.0} dBFS{wasapi}{pacer}";
         }

@@ -292,7 +292,7 @@ public partial class TxAudioPage : ContentPage
         {
             var chunkSamples = Math.Max(1, _txChunkSamples);
             var dueTicks = (long)((double)(dueSamples += chunkSamples)
-                * Stopwatch.Frequency / 11520.0);
+                * Stopwatch.Frequency / WindowsWasapiTxInput.TxSampleRate);
             while (clock.ElapsedTicks < dueTicks)
             {
                 var remainingMs = (dueTicks - clock.ElapsedTicks)
@@ -327,12 +327,12 @@ public partial class TxAudioPage : ContentPage
                     // Hz. Phase carries across the switch, so the waveform stays continuous.
                     if (_txToggleTone)
                     {
-                        var half = Math.Max(1, 11520 / 2);
+                        var half = Math.Max(1, WindowsWasapiTxInput.TxSampleRate / 2);
                         frequency = _txToneSamples / half % 2 == 0 ? 700.0 : 1000.0;
                     }
                     // At 700 Hz the phase advances about 0.382 rad per sample. An amplitude of 32
                     // keeps bytes between 96 and 160, and wrapping at τ keeps the phase small.
-                    var increment = Math.Tau * frequency / 11520.0;
+                    var increment = Math.Tau * frequency / WindowsWasapiTxInput.TxSampleRate;
                     block[i] = (byte)Math.Clamp((int)Math.Round(128 + 32 * Math.Sin(_txTonePhase)), 0, 255);
                     _txTonePhase += increment;
                     if (_txTonePhase >= Math.Tau) _txTonePhase -= Math.Tau;
@@ -507,7 +507,7 @@ public partial class TxAudioPage : ContentPage
         int queued;
         lock (_txQueueLock) queued = _txQueue.Count;
         // For example, 2400 queued bytes show as about 208 ms.
-        var queueMs = queued * 1000.0 / 11520.0;
+        var queueMs = queued * 1000.0 / WindowsWasapiTxInput.TxSampleRate;
         // CompareExchange with equal values acts as an atomic read.
         var peak = Interlocked.CompareExchange(ref _txPeak, 0, 0);
         // The level is relative to the largest U8 deviation of 127, so a peak of 64 shows as −6.0
