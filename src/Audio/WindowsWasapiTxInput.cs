@@ -307,7 +307,7 @@ public sealed class WindowsWasapiTxInput : IAudioInput
         int channels = Math.Max(1, fmt.Channels);
 
         // 32-bit data tagged IEEE float or WAVE_FORMAT_EXTENSIBLE (0xFFFE) is decoded as float.
-        if (fmt.BitsPerSample == 32 && (fmt.Encoding == WaveFormatEncoding.IeeeFloat || (int)fmt.Encoding == 0xFFFE))
+        if (fmt.BitsPerSample == 32 && (fmt.Encoding == WaveFormatEncoding.IeeeFloat || fmt.Encoding == WaveFormatEncoding.Extensible))
         {
             int bytesPerFrame = 4 * channels;
             // Only whole frames are read. A trailing partial frame is dropped.
