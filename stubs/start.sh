@@ -10,6 +10,7 @@ mkdir -p stubs/radio/obj stubs/shell/obj
 gcc -shared -fPIC -o stubs/radio/obj/modemlines.so stubs/radio/modemlines.c -ldl
 gcc -shared -fPIC -o stubs/shell/obj/shell32.dll.so stubs/shell/shell32.c
 dotnet build src -v q -nologo >/dev/null
+rm -f stubs/radio/obj/radio.log
 python3 -u stubs/radio/radio.py > stubs/radio/obj/radio.log 2>&1 &
 radio=$!
 trap 'kill $radio 2>/dev/null || true' EXIT
